@@ -211,7 +211,7 @@ internal sealed class GuideSession
     /// A copy already downloaded is read through the plugin's own loopback server rather than a
     /// <c>file://</c> URL, unless the source is set to Online.
     /// </remarks>
-    private string SiteBase()
+    private string? SiteBase()
     {
         // Each view check starts the local server whenever a copy exists and the source is not
         // Online. The server's base is passed on only when a copy exists.

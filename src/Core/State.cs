@@ -6,6 +6,8 @@
  */
 namespace FieldGuide.Core;
 
+using System;
+
 /// <summary>
 /// Whether a local site copy is available, described as data.
 /// <see cref="Ready.NewerBytes"/> is what the UI offers to fetch afterwards.
@@ -65,7 +67,7 @@ public static class Offline
 {
     /// <summary>The base a request should target. Without an explicit source
     /// the local copy is preferred and the online base is the fallback.</summary>
-    public static string BaseFor(SiteSource source, string localBase, string onlineBase) => source switch
+    public static string? BaseFor(SiteSource source, string? localBase, string onlineBase) => source switch
     {
         SiteSource.Online => onlineBase,
         SiteSource.Offline => localBase,
