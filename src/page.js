@@ -101,7 +101,7 @@
 
   const style = make('style', '', { id: 'slfg-style' });
   style.textContent = [
-    '#slfg-window{position:fixed;z-index:9000;display:flex;flex-direction:column;background:#1d2026;color:#eee;',
+    '#slfg-window{position:fixed;z-index:9000;display:flex;box-sizing:border-box;flex-direction:column;background:#1d2026;color:#eee;',
     'border:1px solid #556;border-radius:6px;box-shadow:0 4px 18px #0008;font:13px sans-serif;overflow:hidden}',
     '#slfg-window[hidden],.slfg-guide [hidden],#slfg-window [hidden]{display:none}',
     '.slfg-titlebar{display:flex;align-items:center;gap:4px;padding:3px 6px;cursor:move;user-select:none;background:#2a2f38}',
@@ -207,6 +207,11 @@
       win.style.top = (r.top + dy) / innerHeight * 100 + '%';
     }
     post('dragging');
+  }, true);
+
+  // A pointer that leaves the page is over nothing of it.
+  document.addEventListener('mouseout', function (event) {
+    if (!event.relatedTarget) pointer = null;
   }, true);
 
   document.addEventListener('mouseup', function () {

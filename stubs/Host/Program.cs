@@ -103,7 +103,9 @@ async Task<bool> Run(string[] word)
         switch (word.FirstOrDefault())
         {
             case "move":
+                // A pointer that the game world takes has left the web view.
                 if (await Claimed("move", N(1), N(2))) await view.Page.Mouse.MoveAsync(N(1), N(2));
+                else await view.Page.Mouse.MoveAsync(-1, -1);
                 break;
             case "click":
                 if (await Claimed("click", N(1), N(2))) await view.Page.Mouse.ClickAsync(N(1), N(2));
