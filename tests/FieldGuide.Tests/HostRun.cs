@@ -90,11 +90,12 @@ internal sealed class HostRun : IAsyncDisposable
 
     public async Task Click(string selector) => Send("click " + await Centre(selector));
 
-    /// <summary>Shows the window with the HUD button and waits until it is drawn.</summary>
+    /// <summary>Shows the window with the HUD button; the commands after it come once the plugin has heard where it is.</summary>
     public async Task ShowWindow()
     {
         await Click("#hud [data-act=toggle]");
         await Until("!document.getElementById('slfg-window').hidden");
+        Send("wait 0.2");
     }
 
     /// <summary>Changes a setting in the .cfg on disk, as a player's editor would.</summary>

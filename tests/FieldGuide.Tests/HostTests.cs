@@ -76,7 +76,6 @@ public class HostTests
         await host.ShowWindow();
         await host.WaitFor("GET guide-data.example/offline/version.json");
         var over = await host.Centre(Window + " .slfg-body");
-        host.Send("wait 0.2");
         host.Send("click " + over);
         await host.WaitFor($"click {over.Replace(' ', ',')}: web UI");
         await host.Click("#hud [data-act=toggle]");
@@ -101,7 +100,8 @@ public class HostTests
         host.Send("key Slash");
         await host.WaitFor("[host] key Slash: web UI");
         host.Send("move 600 650");
-        host.Send("wait 0.2");
+        await host.WaitFor("move 600,650: game world");
+        await Task.Delay(300);
         Assert.False(await host.Page.EvaluateExpressionAsync<bool>($"document.querySelector('{Window}').hidden"));
 
         host.Send("key Slash");
@@ -150,7 +150,6 @@ public class HostTests
         await using var host = await HostRun.Start();
         await host.ShowWindow();
         var over = await host.Centre(Window + " .slfg-body");
-        host.Send("wait 0.2");
         host.Send("click 600 650");
         await host.WaitFor("click 600,650: game world");
         host.Send("move " + over);
