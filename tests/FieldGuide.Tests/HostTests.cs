@@ -97,23 +97,29 @@ public class HostTests
         // Over the window the key belongs to the window.
         host.Send("move " + await host.Centre(Window + " .slfg-body"));
         await host.WaitFor("web UI keyboard on");
-        host.Send("key Slash");
-        await host.WaitFor("[host] key Slash: web UI");
-        host.Send("move 600 650");
-        await host.WaitFor("move 600,650: game world");
-        await Task.Delay(300);
-        Assert.False(await host.Page.EvaluateExpressionAsync<bool>($"document.querySelector('{Window}').hidden"));
+        await SlashThenMove(host, 600, isHidden: false);
+        Assert.Contains("[host] key Slash: web UI", host.Output);
 
         host.Send("key Slash");
         await host.Until($"document.querySelector('{Window}').hidden");
 
+        // Not while typing in a text box of the web UI, nor with no key set.
+        await host.Click("#chat-box");
+        await SlashThenMove(host, 601, isHidden: true);
+        await host.Page.EvaluateExpressionAsync("document.activeElement.blur()");
         host.Edit("Hotkey", "None");
         await host.Until("document.querySelector('#hud [data-act=toggle]').title === 'The Survival Log Database'");
+        await SlashThenMove(host, 602, isHidden: true);
+    }
+
+    /// <summary>The key, then a move to the game world; by then a look-up would have happened.</summary>
+    private static async Task SlashThenMove(HostRun host, int x, bool isHidden)
+    {
         host.Send("key Slash");
-        host.Send("move 601 650");
-        await host.WaitFor("move 601,650");
+        host.Send($"move {x} 650");
+        await host.WaitFor($"move {x},650: game world");
         await Task.Delay(500);
-        Assert.True(await host.Page.EvaluateExpressionAsync<bool>($"document.querySelector('{Window}').hidden"));
+        Assert.Equal(isHidden, await host.Page.EvaluateExpressionAsync<bool>($"document.querySelector('{Window}').hidden"));
     }
 
     [Fact]
@@ -156,12 +162,12 @@ public class HostTests
         await host.WaitFor("web UI keyboard on");
         await host.WaitFor("IME guard on");
         host.Send("key B");
-        await host.WaitFor("[host] key B: web UI");
         host.Send("move 600 650");
         await host.WaitFor("web UI keyboard off");
+        Assert.Contains("[host] key B: web UI", host.Output);
+        Assert.DoesNotContain("[game] hotkey B", host.Output);
         host.Send("key B");
         await host.WaitFor("[game] hotkey B: backpack");
-        Assert.Single(host.Output.Split('\n'), line => line.Contains("[game] hotkey B"));
     }
 
     [Fact]
