@@ -78,6 +78,10 @@ public class HostTests
         var over = await host.Centre(Window + " .slfg-body");
         host.Send("click " + over);
         await host.WaitFor($"click {over.Replace(' ', ',')}: web UI");
+        await host.Click(Window + " [data-act=max]");
+        await host.Until($"document.querySelector('{Window}').getBoundingClientRect().width === innerWidth");
+        await host.Click(Window + " [data-act=max]");
+        await host.Until($"Math.round(document.querySelector('{Window}').getBoundingClientRect().left) === 768");
         await host.Click("#hud [data-act=toggle]");
         await host.Until($"document.querySelector('{Window}').hidden");
         host.Send("wait 0.2");
@@ -93,6 +97,10 @@ public class HostTests
         host.Send("key Slash");
         await host.Until(Frame + ".src === 'https://guide-site.example/items/iron'");
         await host.WaitFor("GET guide-site.example/items/iron 200");
+        await host.Click(Window + " [data-act=home]");
+        await host.Until(Frame + ".src === 'https://guide-site.example/'");
+        await host.Click(Window + " [data-act=back]");
+        await host.Until(Frame + ".src === 'https://guide-site.example/items/iron'");
 
         // Over the window the key belongs to the window.
         host.Send("move " + await host.Centre(Window + " .slfg-body"));
