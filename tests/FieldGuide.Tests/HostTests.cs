@@ -174,6 +174,8 @@ public class HostTests
         await host.WaitFor("web UI keyboard off");
         Assert.Contains("[host] key B: web UI", host.Output);
         Assert.DoesNotContain("[game] hotkey B", host.Output);
+        // Hotkeys stay blocked for one frame after the release.
+        host.Send("wait 0.1");
         host.Send("key B");
         await host.WaitFor("[game] hotkey B: backpack");
     }
