@@ -99,7 +99,7 @@
     return guide;
   }
 
-  const style = make('style', '', { id: 'slfg-style' });
+  const style = make('style');
   style.textContent = [
     '#slfg-window{position:fixed;z-index:9000;display:flex;box-sizing:border-box;flex-direction:column;background:#1d2026;color:#eee;',
     'border:1px solid #556;border-radius:6px;box-shadow:0 4px 18px #0008;font:13px sans-serif;overflow:hidden}',

@@ -84,9 +84,7 @@ namespace ExiledToolkit
         public static void Set(string mod, int percent)
         {
             lock (Sizes) Sizes[mod] = percent;
-            Logger?.LogInfo($"UI size of {mod}: {percent}%");
+            ToolkitPlugin.Logger?.LogInfo($"UI size of {mod}: {percent}%");
         }
-
-        private static ManualLogSource? Logger => ToolkitPlugin.Logger;
     }
 }

@@ -21,11 +21,8 @@ using UnityEngine;
 using Vuplex.WebView;
 
 const int Width = 1280, Height = 720;
-string[] PanelsScript =
-[
-    "[...document.querySelectorAll('[data-game-panel]')].map(e=>e.getBoundingClientRect())",
-    ".filter(r=>r.width>0).map(r=>[r.left,r.top,r.width,r.height])",
-];
+const string PanelsScript = "[...document.querySelectorAll('[data-game-panel]')].map(e=>e.getBoundingClientRect())"
+    + ".filter(r=>r.width>0).map(r=>[r.left,r.top,r.width,r.height])";
 var domKeys = new Dictionary<KeyCode, string>
 {
     [KeyCode.Return] = "Enter", [KeyCode.Equals] = "Equal", [KeyCode.LeftBracket] = "BracketLeft",
@@ -88,7 +85,7 @@ async Task Frames(int count)
 
 async Task<bool> Claimed(string what, decimal x, decimal y)
 {
-    var panels = await view.Page.EvaluateExpressionAsync<float[][]>(string.Concat(PanelsScript));
+    var panels = await view.Page.EvaluateExpressionAsync<float[][]>(PanelsScript);
     layer.Panels = panels.Select(p => new Rect(p[0], Height - p[1] - p[3], p[2], p[3])).ToArray();
     var claimed = layer.ValidateRaycast(new Vector2((float)x, Height - (float)y), null);
     Console.WriteLine($"[host] {what} {x},{y}: {(claimed ? "web UI" : "game world")}");
