@@ -80,15 +80,15 @@ internal sealed class GuideSession
     public void Update()
     {
         var now = UnityEngine.Time.realtimeSinceStartup;
-        // A drag is held while the last Dragging message is at most three seconds old. For
-        // example, a drag heard at 10.0 still holds at 13.0 and lapses just after.
-        var heldDrag = now - _dragHeardAt <= DragHolds;
 
         _page.KeepInstalled(now);
 
         while (PageMessages.TryTake(out var command))
             Handle(command, now);
 
+        // A drag is held while the last Dragging message is at most three seconds old. For
+        // example, a drag heard at 10.0 still holds at 13.0 and lapses just after.
+        var heldDrag = now - _dragHeardAt <= DragHolds;
         InputGate.SetDragging(heldDrag);
         InputGate.SetArea(_area.At(now));
         // Holding the keyboard also shuts out the hotkey check that follows. A Hotkey of None has
