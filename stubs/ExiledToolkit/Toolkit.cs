@@ -78,13 +78,7 @@ namespace ExiledToolkit
 
     public static class ModUiSize
     {
-        private static readonly Dictionary<string, int> Sizes = new();
-
-        /// <summary>Keeps the size a mod asks for, in percent; 0 follows the Toolkit's own.</summary>
-        public static void Set(string mod, int percent)
-        {
-            lock (Sizes) Sizes[mod] = percent;
-            ToolkitPlugin.Logger?.LogInfo($"UI size of {mod}: {percent}%");
-        }
+        /// <summary>Says the size a mod asks for, in percent; 0 follows the Toolkit's own. No UI is drawn to scale.</summary>
+        public static void Set(string mod, int percent) => ToolkitPlugin.Logger?.LogInfo($"UI size of {mod}: {percent}%");
     }
 }
