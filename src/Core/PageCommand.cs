@@ -1,5 +1,5 @@
 /*
- * Turns console lines written by the page into typed command records, validating each payload
+ * Turns web view messages posted by the page into typed command records, validating each payload
  * before a record is built. Parse checks the shared prefix, strips it, splits the rest on '|' and
  * matches the command name together with its field count. Rect payloads go through TryRect, and
  * moved rects and text sizes pass through their clamps first. Every path returns a record, so
@@ -10,19 +10,19 @@ using System.Globalization;
 
 namespace FieldGuide.Core;
 
-/// <summary>The command protocol between the page and the plugin over the console bridge.
-/// Page → plugin travels console lines written by <c>console.log</c>; plugin → page
+/// <summary>The command protocol between the page and the plugin over web view messages.
+/// Page → plugin travels messages posted with <c>vuplex.postMessage</c>; plugin → page
 /// travels JS evaluation.
 ///
 /// Kept separate from <c>WindowLayout</c> deliberately: that type is the window
 /// arithmetic; this one is the page's vocabulary and answers only to these messages.
 ///
-/// Kept permissive for forward compatibility: the console is an open surface, so an
+/// Kept permissive for forward compatibility: the messages are an open surface, so an
 /// Unknown parses to a value and is dropped, never thrown on — an unrecognised sending
 /// site must not take the window down.</summary>
 public abstract record PageCommand
 {
-    /// <summary>Every command is namespaced, so a future console/devtools output cannot be
+    /// <summary>Every command is namespaced, so the game's own web UI messages cannot be
     /// mistaken for ours.</summary>
     public const string Prefix = "slmod|fieldguide|";
 
@@ -36,7 +36,7 @@ public abstract record PageCommand
     public static bool IsOurs(string message) =>
         message != null && message.StartsWith(Prefix, StringComparison.Ordinal);
 
-    /// <summary>The command carried by a console message: always non-null — anything
+    /// <summary>The command carried by a web view message: always non-null — anything
     /// of ours that is not recognised is Unknown.</summary>
     public static PageCommand Parse(string message)
     {
@@ -45,27 +45,27 @@ public abstract record PageCommand
         if (!IsOurs(message)) return new Unknown(message);
         // For "slmod|fieldguide|textsize|120" the body is "textsize|120".
         var body = message[Prefix.Length..];
-        // Split never returns an empty array, so t[0] always exists; an empty body gives [""],
+        // Split never returns an empty array, so fields[0] always exists; an empty body gives [""],
         // which falls to Unknown. The field count is part of the match, so "ready|x" is Unknown,
         // while ["textsize","120"] reaches the textsize arm.
-        var t = body.Split('|');
+        var fields = body.Split('|');
         // An unparseable number parses to Unknown, never to a value and never to a
-        // throw — the console is an open surface.
-        return (t[0], t.Length) switch
+        // throw — the messages are an open surface.
+        return (fields[0], fields.Length) switch
         {
             ("ready", 1) => new Ready(),
             ("noscript", 1) => new NoScript(),
             ("toggle", 1) => new Toggle(),
-            ("shown", 2) when TryRect(t[1], out var area) => new Shown(area),
+            ("shown", 2) when TryRect(fields[1], out var area) => new Shown(area),
             ("dragging", 1) => new Dragging(),
             ("hidden", 1) => new Hidden(),
             // Clamped on the way in: a layout either fits on screen or it never existed.
-            ("moved", 2) when TryRect(t[1], out var rect) => new Moved(WindowLayout.Clamp(rect)),
-            ("textsize", 2) when int.TryParse(t[1], NumberStyles.None, CultureInfo.InvariantCulture, out var pct) =>
+            ("moved", 2) when TryRect(fields[1], out var rect) => new Moved(WindowLayout.Clamp(rect)),
+            ("textsize", 2) when int.TryParse(fields[1], NumberStyles.None, CultureInfo.InvariantCulture, out var percent) =>
                 // One clamp on the way in holds the size to one that can be set.
-                new TextSized(TextSize.Clamp(pct)),
+                new TextSized(TextSize.Clamp(percent)),
             ("download", 1) => new Download(),
-            ("phone", 2) when t[1] is "1" or "0" => new Phone(t[1] == "1"),
+            ("phone", 2) when fields[1] is "1" or "0" => new Phone(fields[1] == "1"),
             _ => new Unknown(message),
         };
     }
@@ -77,26 +77,26 @@ public abstract record PageCommand
         // Assigned first so the out value is set on every false return; callers must ignore it
         // then.
         rect = default;
-        var p = text.Split(',');
+        var parts = text.Split(',');
         // Exactly four parts: "0.1,0.2,0.5" or a fifth value fails the whole rect.
-        if (p.Length != 4) return false;
-        var n = new double[4];
+        if (parts.Length != 4) return false;
+        var numbers = new double[4];
         for (var i = 0; i < 4; i++)
         {
             // NumberStyles.Float allows a sign, surrounding whitespace, a decimal point and an
             // exponent but no thousands separators; the invariant culture accepts "NaN" and
             // "Infinity" text, which the explicit checks reject.
-            if (!double.TryParse(p[i], NumberStyles.Float, CultureInfo.InvariantCulture, out n[i])
-                || double.IsNaN(n[i]) || double.IsInfinity(n[i])) return false;
+            if (!double.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out numbers[i])
+                || double.IsNaN(numbers[i]) || double.IsInfinity(numbers[i])) return false;
         }
         // The four values go to NormalRect in the order they arrived.
-        rect = new NormalRect(n[0], n[1], n[2], n[3]);
+        rect = new NormalRect(numbers[0], numbers[1], numbers[2], numbers[3]);
         return true;
     }
 
     /// <summary>The page's bridge has started.</summary>
     public sealed record Ready : PageCommand;
-    /// <summary>The page has no <c>console</c> to speak on.</summary>
+    /// <summary>The page has lost its script, which is sent again.</summary>
     public sealed record NoScript : PageCommand;
     /// <summary>Show/hide gesture on the page.</summary>
     public sealed record Toggle : PageCommand;
@@ -108,8 +108,8 @@ public abstract record PageCommand
     public sealed record Hidden : PageCommand;
     /// <summary>The window's new layout, clamped on the way in.</summary>
     public sealed record Moved(WindowLayout Layout) : PageCommand;
-    /// <summary>The printer button: the bridge carries no payload, the host produces the
-    /// PDF itself.</summary>
+    /// <summary>The download bar: the message carries no payload, the plugin fetches the
+    /// offline copy itself.</summary>
     public sealed record Download : PageCommand;
     /// <summary>The window's text size changed, in whole percent, clamped by
     /// <c>TextSize.Clamp</c>.</summary>
