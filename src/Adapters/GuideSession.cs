@@ -20,7 +20,7 @@ internal sealed class GuideSession
     private const float ViewCheckSeconds = 0.25f;
 
     /// <summary>What the player copies: the message, then what asked.</summary>
-    private const string DiagPrefix = "slmod|fieldguide|diag|";
+    private const string DiagPrefix = PageCommand.Prefix + "diag|";
 
     private readonly WebPage _page;
     private readonly OfflineCopy _offline;
@@ -79,7 +79,7 @@ internal sealed class GuideSession
     /// </remarks>
     public void Update()
     {
-        var now = UnityEngine.Time.realtimeSinceStartup;
+        var now = Time.realtimeSinceStartup;
 
         _page.KeepInstalled(now);
 
@@ -91,12 +91,12 @@ internal sealed class GuideSession
         var heldDrag = now - _dragHeardAt <= DragHolds;
         InputGate.SetDragging(heldDrag);
         InputGate.SetArea(_area.At(now));
-        // Holding the keyboard also shuts out the hotkey check that follows. A Hotkey of None has
-        // KeyCode value zero, which disables that check entirely.
+        // Holding the keyboard also shuts out the hotkey check that follows. A Hotkey of None
+        // disables that check entirely.
         HoldKeyboard(InputGate.IsPointerOver || _isPhoneOpen || heldDrag);
 
         // Not while the pointer is over the window, and not while it is in a text box.
-        if (!_isHoldingKeyboard && Hotkey.Fires((uint) _settings.Hotkey != 0,
+        if (!_isHoldingKeyboard && Hotkey.Fires(_settings.Hotkey != KeyCode.None,
                 _isHotkeyDown, IsTyping))
             _page.Lookup(GameLanguage.IsChinese());
 
@@ -221,10 +221,10 @@ internal sealed class GuideSession
         if (hasCopy && source != SiteSource.Online)
             _server.Start();
 
-        return Offline.BaseFor(source, hasCopy ? _server.Base : null, SiteBase_);
+        return Offline.BaseFor(source, hasCopy ? _server.Base : null, OnlineBase);
     }
 
-    private const string SiteBase_ = "https://guide-site.example";
+    private const string OnlineBase = "https://guide-site.example";
 
     private static readonly Func<bool> IsTyping = OptionalLive.IsTyping;
 }
