@@ -40,7 +40,7 @@ internal sealed class WebPage
         _nextCheckAt = now + CheckSeconds;
         // The || short-circuits in the page, so nothing is posted while window.__slfieldguide is
         // set.
-        Run("window.__slfieldguide||window.vuplex&&window.vuplex.postMessage('slmod|fieldguide|noscript')");
+        Run("window.__slfieldguide||" + NoScriptReply);
     }
 
     // Sends the page script and logs when it could be sent.
