@@ -106,9 +106,8 @@ internal static class InputGate
             __result = true;
             return;
         }
-        NormalRect area = _area ?? default;
         // With no area, the game's own result is left as it was.
-        if (_area == null) return;
+        if (_area is not NormalRect area) return;
 
         try
         {
