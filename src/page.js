@@ -154,11 +154,11 @@
   }
 
   function place() {
-    const l = mode === 'max' ? { x: 0, y: 0, w: 1, h: 1 } : view.layout;
-    win.style.left = l.x * 100 + '%';
-    win.style.top = l.y * 100 + '%';
-    win.style.width = l.w * 100 + '%';
-    win.style.height = mode === 'min' ? 'auto' : l.h * 100 + '%';
+    const layout = mode === 'max' ? { x: 0, y: 0, w: 1, h: 1 } : view.layout;
+    win.style.left = layout.x * 100 + '%';
+    win.style.top = layout.y * 100 + '%';
+    win.style.width = layout.w * 100 + '%';
+    win.style.height = mode === 'min' ? 'auto' : layout.h * 100 + '%';
     body.hidden = mode === 'min';
     main.bar.hidden = mode === 'min' || view.bar == null;
     maximize.setAttribute('data-tip', mode === 'max' ? 'restore' : 'maximize');
