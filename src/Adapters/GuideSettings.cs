@@ -18,7 +18,7 @@ internal sealed class GuideSettings(ConfigFile config)
     /// Stored as the text Format produces and read back with Parse, so the entry's default is the
     /// default layout's own formatted text.
     /// </summary>
-    private readonly ConfigEntry<string> _window = config.Bind("Window", "Layout",
+    private readonly ConfigEntry<string> _layout = config.Bind("Window", "Layout",
         WindowLayout.Default.Format(),
         """
         Where the window sits and its size, as fractions of the screen: left, top, width, height. Saved when you move or resize the window.
@@ -66,7 +66,7 @@ internal sealed class GuideSettings(ConfigFile config)
 
     /// <summary>Read fresh every time, and clamped on the way out, so a hand-edited file cannot
     /// open the window off-screen.</summary>
-    public WindowLayout Layout => WindowLayout.Parse(_window.Value);
+    public WindowLayout Layout => WindowLayout.Parse(_layout.Value);
 
     /// <summary>
     /// Clamped on read as well as on save, so a hand-edited 200 reads as 150 and 10 reads as 50.
@@ -78,5 +78,5 @@ internal sealed class GuideSettings(ConfigFile config)
     /// <summary>
     /// Stored as given; the Layout property clamps it when it is read back.
     /// </summary>
-    public void SaveLayout(WindowLayout layout) => _window.Value = layout.Format();
+    public void SaveLayout(WindowLayout layout) => _layout.Value = layout.Format();
 }
